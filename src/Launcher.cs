@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace SelviVo.WinSecMon
 {
@@ -107,10 +108,11 @@ namespace SelviVo.WinSecMon
             var q = new string[args.Length];
             for (int i = 0; i < args.Length; i++)
             {
-                // Only arguments containing a space are wrapped in quotes, and embedded quotes are
-                // not escaped. For example, C:\My Docs becomes "C:\My Docs", while a\"b passes
-                // through unchanged.
-                q[i] = args[i].IndexOf(' ') >= 0 ? "\"" + args[i] + "\"" : args[i];
+                // Empty arguments and those with white space or quotes are wrapped in quotes, with
+                // embedded quotes and the backslashes before them or the closing quote escaped. For
+                // example, C:\My Docs\ becomes "C:\My Docs\\" and a"b becomes "a\"b".
+                q[i] = Regex.IsMatch(args[i], @"^[^\s""]+\z") ? args[i]
+                    : "\"" + Regex.Replace(Regex.Replace(args[i], @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"";
             }
             return q;
         }
